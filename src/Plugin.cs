@@ -38,6 +38,7 @@ public class Plugin : BasePlugin
     internal static ConfigEntry<bool> ExtraBossesEnabled;
     internal static ConfigEntry<int> ExtraBossMinPlayers;
     internal static ConfigEntry<int> ExtraBossCount;
+    internal static ConfigEntry<bool> ExtraBossRandom;
     internal static ConfigEntry<float>[] ExtraBossChances;
     internal static ConfigEntry<float> ExtraBossSpacing;
     internal static ConfigEntry<bool> OverheadHealthBars;
@@ -134,6 +135,8 @@ public class Plugin : BasePlugin
             new ConfigDescription(
                 "How many extra bosses can appear at most (on top of the normal one). Each has its own chance below.",
                 new AcceptableValueRange<int>(1, MaxExtraBossSlots)));
+        ExtraBossRandom = Config.Bind("Extra Bosses", "RandomBosses", false,
+            "false = the extra bosses are copies of the final boss; true = they are the other bosses, in random order.");
         // This array must have MaxExtraBossSlots entries, because the loop below indexes it up to
         // that bound.
         float[] defaultChances = { 50f, 25f, 10f, 5f, 5f };
