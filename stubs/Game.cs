@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Cinemachine;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -483,7 +484,7 @@ public static class Game
         Net.OnClientDisconnectCallback += id =>
         {
             if (Net.IsServer) { Session.RemovePlayerData(id); Say($"A wizard left (client {id})."); }
-            else { Session.StopSession(); Say($"Disconnected: {Net.DisconnectReason}"); }
+            else { Session.StopSession(); Say(Net.DisconnectReason == "" ? "Disconnected." : $"Disconnected: {Net.DisconnectReason}"); }
         };
     }
 
@@ -671,7 +672,7 @@ public static class Game
         objective.SpawnBoss();
         var names = BossConfigRepository.Get().Select(c => c.BossPrefab.name).ToList();
         bosses.Clear();
-        bosses.AddRange(Object.FindObjectsOfType<EnemyHealthContainer>().Where(h => names.Contains(h.GetComponentInParent<NetworkObject>().name.Replace("(Clone)", ""))));
+        bosses.AddRange(Object.FindObjectsOfType<EnemyHealthContainer>().Where(h => names.Contains(h.GetComponentInParent<NetworkObject>()?.name.Replace("(Clone)", ""))));
         Say($"The final boss arrives: {bosses.Count} boss(es).");
         for (int i = 0; i < bosses.Count; i++)
         {
@@ -691,7 +692,8 @@ public static class Game
         Say($"Boss {index} is down. The boss health bar shows boss {onBar}.");
     }
 
-    /// <summary>Every text on screen.</summary>
+    /// <summary>Every text on screen, as it reads (rich-text tags drawn, not shown).</summary>
     public static IEnumerable<string> ScreenTexts() =>
-        Object.FindObjectsOfType<TextMeshProUGUI>().Where(t => t.enabled && t.text != "").Select(t => t.text);
+        Object.FindObjectsOfType<TextMeshProUGUI>().Where(t => t.enabled && t.text != "")
+            .Select(t => t.richText ? Regex.Replace(t.text, "<[^>]*>", "") : t.text);
 }
