@@ -68,6 +68,10 @@ static class Host
         }
     }
 
+    /// <summary>Runs the game until the log written since <paramref name="mark"/> holds the text.</summary>
+    public static void WaitFor(int mark, string text, double seconds = 30) =>
+        Until(() => Log[mark..].Contains(text), text, seconds);
+
     /// <summary>The log this process writes while the action runs.</summary>
     public static string Logged(Action action)
     {

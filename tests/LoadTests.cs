@@ -27,10 +27,11 @@ public class LoadTests
             Assert.Contains($"\n{kv.Key.Key} = ", cfg);
         }
 
-        // HostConfigRunner ticks (the host sends its settings) and BossBars scans (no error line).
-        var hosting = Host.Logged(() => { Game.Host(0); Host.Until(() => Host.Log.Contains("Sending this game's settings"), "host send"); });
-        Assert.Contains("Sending this game's settings to all players.", hosting);
-        Assert.NotNull(UnityEngine.Object.FindObjectOfType<MoreWizards.BossBars>());
+        // HostConfigRunner ticks: the host sends its settings. BossBars runs beside it on the loader's object.
+        other.Do("host 0", "Sending this game's settings to all players.");
+        var bars = UnityEngine.Object.FindObjectOfType<MoreWizards.BossBars>();
+        Assert.True(bars.enabled && bars.gameObject.activeInHierarchy);
+        Assert.Same(bars.gameObject, UnityEngine.Object.FindObjectOfType<MoreWizards.HostConfigRunner>().gameObject);
     }
 
     // J2: the lobby and the server-full check follow MaxPlayers.
