@@ -43,7 +43,6 @@ internal static class ModHandshake
         if (version == Plugin.Version) return;
 
         response.Approved = false;
-        response.CreatePlayerObject = false;
         response.Reason = ConnectStatus.IncompatibleVersion.ToString();
         Plugin.Log.LogInfo($"Refused a joiner without MoreWizards {Plugin.Version} (it has {version ?? "none"}).");
     }

@@ -117,7 +117,6 @@ public class HostState : MonoBehaviour
             ? ConnectStatus.ServerFull
             : GetConnectionStatus(Encoding.UTF8.GetString(request.Payload));
         response.Approved = status == ConnectStatus.Success;
-        response.CreatePlayerObject = response.Approved;
         if (!response.Approved) response.Reason = status.ToString();
     }
 

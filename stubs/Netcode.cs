@@ -76,7 +76,6 @@ namespace Unity.Netcode
         internal CustomMessagingManager(NetworkManager manager) => this.manager = manager;
 
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => handlers[name] = callback;
-        public void UnregisterNamedMessageHandler(string name) => handlers.Remove(name);
 
         public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
@@ -106,7 +105,6 @@ namespace Unity.Netcode
         public class ConnectionApprovalResponse
         {
             public bool Approved;
-            public bool CreatePlayerObject;
             public string Reason;
         }
 
@@ -129,8 +127,6 @@ namespace Unity.Netcode
 
         public bool IsListening { get; private set; }
         public bool IsServer { get; private set; }
-        public bool IsHost => IsServer;
-        public bool IsClient { get; private set; }
         public bool IsConnectedClient { get; private set; }
         public ulong LocalClientId { get; private set; }
         public string DisconnectReason { get; private set; } = "";
@@ -179,7 +175,6 @@ namespace Unity.Netcode
         {
             IsListening = true;
             IsServer = server;
-            IsClient = true;
             IsConnectedClient = server;
             LocalClientId = 0;
             DisconnectReason = "";
@@ -199,7 +194,7 @@ namespace Unity.Netcode
             listener = null;
             server?.Tcp.Close();
             server = null;
-            IsListening = IsServer = IsClient = IsConnectedClient = false;
+            IsListening = IsServer = IsConnectedClient = false;
             CustomMessagingManager = null;
             if (wasClient) OnClientDisconnectCallback?.Invoke(LocalClientId);
         }
@@ -383,7 +378,7 @@ namespace Unity.Netcode
         public void Spawn(bool destroyWithScene = false)
         {
             var nm = NetworkManager.Singleton;
-            if (nm == null || !nm.IsServer) throw new NotServerException("Only the server can spawn objects.");
+            if (nm == null || !nm.IsServer) throw new InvalidOperationException("Only the server can spawn objects.");
             nm.SpawnManager.Spawn(this);
         }
 
@@ -397,11 +392,6 @@ namespace Unity.Netcode
         {
             if (IsSpawned) NetworkManager.Singleton.SpawnManager.Despawn(this);
         }
-    }
-
-    public class NotServerException : Exception
-    {
-        public NotServerException(string message) : base(message) { }
     }
 
     public struct NetworkObjectReference
@@ -423,8 +413,6 @@ namespace Unity.Netcode
         public NetworkManager NetworkManager => NetworkManager.Singleton;
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
-        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
 
         public virtual void OnNetworkSpawn() { }
