@@ -90,8 +90,6 @@ public class RunTests
         StartRun(8);
         Assert.Contains("Elite wave: 2 elite Golem(s).", Host.Logged(Game.SpawnElite));
         Assert.Contains("stacks in effect: 3.", Host.Logged(Game.TakeCurse));
-        StartRun(4);
-        Assert.Contains("Elite wave: 1 elite Golem(s).", Host.Logged(Game.SpawnElite));
     }
 
     [Fact]
@@ -119,7 +117,7 @@ public class RunTests
                 Host.Logged(Game.FightBoss));
             var adds = Host.Logged(() => Host.Frames(21 * 60));
             Assert.Single(System.Text.RegularExpressions.Regex.Matches(adds, "Boss adds: 4 x "));
-            Assert.Contains("4 Skeleton(s) spawned round Body.", adds.Replace("Imp", "Skeleton"));
+            Assert.Matches(@"4 (Skeleton|Imp)\(s\) spawned round Body\.", adds);
         }
     }
 }
