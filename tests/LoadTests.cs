@@ -27,11 +27,14 @@ public class LoadTests
             Assert.Contains($"\n{kv.Key.Key} = ", cfg);
         }
 
-        // HostConfigRunner ticks: the host sends its settings. BossBars runs beside it on the loader's object.
+        // The added components get their Update calls: HostConfigRunner sends the host's settings,
+        // BossBars puts a bar over the boss.
         other.Do("host 0", "Sending this game's settings to all players.");
-        var bars = UnityEngine.Object.FindObjectOfType<MoreWizards.BossBars>();
-        Assert.True(bars.enabled && bars.gameObject.activeInHierarchy);
-        Assert.Same(bars.gameObject, UnityEngine.Object.FindObjectOfType<MoreWizards.HostConfigRunner>().gameObject);
+        other.Do("set Extra Bosses.OverheadBarsForSingleBoss true", "= true");
+        other.Do("run", "Run started");
+        other.Do("boss", "The final boss arrives");
+        other.Do("wait 1", "s later");
+        other.Do("bars", "screen: BigEye  100%");
     }
 
     // J2: the lobby and the server-full check follow MaxPlayers.
