@@ -62,7 +62,6 @@ namespace UnityEngine
             Live.Remove(obj);
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Clone(original, null, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             Clone(original, null, position, rotation);
@@ -308,7 +307,6 @@ namespace UnityEngine
         public static void RunFrame(float deltaTime)
         {
             Time.frameCount++;
-            Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
             foreach (var mb in Object.Live.OfType<MonoBehaviour>().ToArray())
@@ -332,7 +330,6 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float deltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
     }
 
