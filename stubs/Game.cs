@@ -533,11 +533,17 @@ public static class Game
 
     public static void Host(ushort port)
     {
+        Listen(port);
+        Say($"Hosting on port {Net.Port}: lobby of {new SteamLobbyService().InitializeAsHost()} wizards; "
+            + $"the server counts as full at {GameCode.Int8("Runtime.dll/NetworkStateMachine", "IsServerFull")}.");
+    }
+
+    // The host's side: the game's approval check answers each joiner.
+    private static void Listen(ushort port)
+    {
         Net.Port = port;
         Net.ConnectionApprovalCallback = Object.FindObjectOfType<HostState>().OnApprovalCheck;
         Net.StartHost();
-        Say($"Hosting on port {Net.Port}: lobby of {new SteamLobbyService().InitializeAsHost()} wizards; "
-            + $"the server counts as full at {GameCode.Int8("Runtime.dll/NetworkStateMachine", "IsServerFull")}.");
     }
 
     public static void Join(ushort port)
@@ -570,12 +576,7 @@ public static class Game
     public static void StartRun()
     {
         if (Net.IsListening && !Net.IsServer) { Say("Only the host starts the run."); return; }
-        if (!Net.IsListening)
-        {
-            Net.Port = 0;
-            Net.ConnectionApprovalCallback = Object.FindObjectOfType<HostState>().OnApprovalCheck;
-            Net.StartHost();
-        }
+        if (!Net.IsListening) Listen(0);
         PlayerLoop.ClearScene();
         var camera = new GameObject("Main Camera").AddComponent<Camera>();
         camera.transform.position = new Vector3(0f, 12f, -28f);

@@ -82,8 +82,11 @@ namespace Unity.Netcode
             foreach (var id in manager.RemoteClients) SendNamedMessage(messageName, id, messageStream, networkDelivery);
         }
 
-        public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced) =>
-            manager.Send(clientId, NetworkManager.Frame.Named, w => { w.Write(messageName); w.Write(messageStream.ToArray().Length); w.Write(messageStream.ToArray()); });
+        public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
+        {
+            var payload = messageStream.ToArray();
+            manager.Send(clientId, NetworkManager.Frame.Named, w => { w.Write(messageName); w.Write(payload.Length); w.Write(payload); });
+        }
 
         // A message nobody listens for is dropped, as the real manager does.
         internal void Receive(string name, ulong sender, byte[] payload)
