@@ -175,7 +175,7 @@ internal static class DifficultyPatches
 
     // Crowd cap: re-pinned every spawner frame from a cached un-scaled base, on its own
     // multiplier.
-    private static readonly Dictionary<IntPtr, int> baseCaps = new Dictionary<IntPtr, int>();
+    private static readonly Dictionary<IntPtr, (EnemySpawner Spawner, int BaseCap)> baseCaps = new();
 
     [HarmonyPatch(typeof(EnemySpawner), nameof(EnemySpawner.Update))]
     [HarmonyPrefix]
@@ -187,14 +187,15 @@ internal static class DifficultyPatches
             int baseCap;
             // The base cap is read only on the first sight of a spawner; later frames read the
             // already-scaled field, so reading it again would compound the multiplier.
-            if (!baseCaps.TryGetValue(key, out baseCap))
+            if (baseCaps.TryGetValue(key, out var seen)) baseCap = seen.BaseCap;
+            else
             {
                 baseCap = __instance.maxNumberOfConcurrentEnemies;
-                // The cache is cleared once it exceeds 64 entries, which bounds growth from
-                // spawners that are gone; surviving spawners are then read again from their
-                // current value.
-                if (baseCaps.Count > 64) baseCaps.Clear();
-                baseCaps[key] = baseCap;
+                // Spawners that are gone are dropped once the cache exceeds 64 entries, which
+                // bounds its growth; surviving spawners keep their un-scaled base.
+                if (baseCaps.Count > 64)
+                    foreach (var e in baseCaps) if (e.Value.Spawner == null) baseCaps.Remove(e.Key);
+                baseCaps[key] = (__instance, baseCap);
             }
             float m = CapMult;
             int target = m > 0f ? Mathf.Max(1, Mathf.RoundToInt(baseCap * m)) : baseCap;

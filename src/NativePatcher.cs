@@ -224,9 +224,9 @@ internal static partial class NativePatcher
             catch (Exception e) { Plugin.Log.LogWarning($"[native] {s.Description}: error {e.Message}"); }
         }
 
-        // The value is recorded only when every site succeeded. After a partial failure, a later
-        // call with the same value writes again instead of returning early.
-        if (ok == ShopTimerSites.Count) appliedShopSeconds = seconds;
+        // The value is recorded only when every site succeeded. After a partial failure no value
+        // counts as applied, so a later call with any value, the previous one too, writes again.
+        appliedShopSeconds = ok == ShopTimerSites.Count ? seconds : float.NaN;
         Plugin.Log.LogInfo($"[native] Shop time limit set to {seconds:0.#}s ({ok}/{ShopTimerSites.Count} sites).");
     }
 

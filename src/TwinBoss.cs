@@ -23,8 +23,12 @@ internal static class TwinBoss
     private static bool releasing;
     private static float nextTick;
 
+    /// <summary>
+    /// "is not null" checks the managed reference, so a twin already destroyed keeps the fight
+    /// watched until the held lines are replayed.
+    /// </summary>
     private static bool TwinActive =>
-        twin != null;
+        twin is not null;
 
     /// <summary>
     /// Counts as dead when any reference is gone or collected, the twin is despawned, or its health

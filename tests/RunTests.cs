@@ -38,6 +38,13 @@ public class RunTests
             Assert.Contains("health 100, damage x1.4. Wave: at least 10 at once, 5 per spawn, every 3 s; at most 60 alive", Enemy());
         Host.Frames(30);
         Assert.Contains("at most 108 alive", Enemy());
+        for (int i = 0; i < 70; i++)
+        {
+            var passing = new UnityEngine.GameObject("Spawner").AddComponent<EnemySpawner>();
+            Host.Frames(1);
+            UnityEngine.Object.Destroy(passing.gameObject);
+        }
+        Assert.Contains("at most 108 alive", Enemy());
     }
 
     // J9: the revive pool counts extra wizards at their share, plus the bonus, never below zero.
