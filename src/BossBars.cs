@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Logging;
 using TMPro;
 using Unity.Netcode;
 using UnityEngine;

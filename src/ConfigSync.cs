@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Unity.IL2CPP;
-using Il2CppInterop.Runtime;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;

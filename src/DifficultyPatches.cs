@@ -28,7 +28,7 @@ internal static class DifficultyPatches
         // QueryPlayerCount run at most once per frame.
         if (frame == cachedFrame) return cachedCount;
         cachedFrame = frame;
-        cachedCount = Math.Max(1, (int)QueryPlayerCount());
+        cachedCount = Math.Max(1, QueryPlayerCount());
         return cachedCount;
     }
 

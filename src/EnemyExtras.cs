@@ -1,7 +1,5 @@
 using System;
-using BepInEx.Logging;
 using HarmonyLib;
-using Il2CppInterop.Runtime.InteropTypes;
 using Unity.Netcode;
 using UnityEngine;
 
@@ -173,7 +171,7 @@ internal static class EnemyExtras
 
             addsTimer += tickPeriod;
             // The interval is never shorter than 5 seconds whatever the config says.
-            if (addsTimer < UnityEngine.Mathf.Max(5f, Plugin.BossAddsIntervalSeconds.Value)) return;
+            if (addsTimer < Mathf.Max(5f, Plugin.BossAddsIntervalSeconds.Value)) return;
             addsTimer = 0f;
 
             int count = RollCount(extra * Plugin.BossAddsPerExtraPlayer.Value);
@@ -186,8 +184,7 @@ internal static class EnemyExtras
             if (spawner == null) spawner = UnityEngine.Object.FindObjectOfType<EnemySpawner>();
             if (spawner == null) return;
 
-            EnemyType type;
-            if (!TryPickWaveEnemy(spawner, out type)) return;
+            if (!TryPickWaveEnemy(spawner, out EnemyType type)) return;
 
             // ring around the boss rather than on top of it
             var cfg = new EnemyGroupSpawnConfig(type, count, boss.transform, 6f, 12f, 0f, 1.5f, EnemySpawnRotation.RandomYRotationAroundAllAxis);

@@ -3,7 +3,6 @@ using HarmonyLib;
 using Il2CppInterop.Runtime;
 using Unity.Collections;
 using Unity.Netcode;
-using UnityEngine;
 
 namespace MoreWizards;
 

@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Generic;
 using HarmonyLib;
-using Il2CppInterop.Runtime.InteropTypes;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -87,7 +85,6 @@ internal static class InviteCounter
             if (LabelAlive) return;
         }
 
-        var parentTransform = button.transform;
         var bannerStyle = button.GetComponentInChildren<TextMeshProUGUI>(true);
         // Any TMP text in the scene is used as a font source when the button has none of its own.
         if (bannerStyle == null) bannerStyle = UnityEngine.Object.FindObjectOfType<TextMeshProUGUI>();
@@ -98,7 +95,7 @@ internal static class InviteCounter
         };
         var labelRect = go.AddComponent<RectTransform>();
         // Parent BEFORE the TMP component is added.
-        labelRect.SetParent(parentTransform, false);
+        labelRect.SetParent(button.transform, false);
         // Stretched across the button's bottom edge with the pivot at the top, so the label hangs
         // below the button by the configured Y offset.
         labelRect.anchorMin = new Vector2(0f, 0f);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using BepInEx.Logging;
 using Il2CppInterop.Runtime;
 
 namespace MoreWizards;

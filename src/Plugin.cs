@@ -193,7 +193,7 @@ public class Plugin : BasePlugin
         ShopTimeLimitSeconds.SettingChanged += OnShopTimeChanged;
 
         var harmony = new HarmonyLib.Harmony(Guid);
-        foreach (var type in new System.Type[]
+        foreach (var type in new Type[]
         {
             typeof(LobbyPatches),
             typeof(DifficultyPatches),

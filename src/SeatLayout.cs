@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using BepInEx.Configuration;
 using Cinemachine;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
