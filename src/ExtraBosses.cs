@@ -167,7 +167,7 @@ internal static class ExtraBosses
                 return;
             }
             // At most five rolls, so ExtraBossChances is indexed from 0 up to 4.
-            var max = Math.Clamp(Plugin.ExtraBossCount.Value, 1, 5);
+            var max = Math.Clamp(Plugin.ExtraBossCount.Value, 1, Plugin.MaxExtraBossSlots);
             var rolled = new List<string>();
             int count2 = 0;
             for (int i = 0; i < max; i++)

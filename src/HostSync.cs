@@ -34,7 +34,7 @@ internal static class HostSync
         }
         catch (Exception e) { Plugin.Log.LogError($"Host sync (listen): {e}"); }
     }
-    private const string MessageName = "minetro.MoreWizards.Config";
+    private const string MessageName = Plugin.Guid + ".Config";
     private static CustomMessagingManager.HandleNamedMessageDelegate? handler;
 
     private static void OnConfigReceived(ulong sender, FastBufferReader reader)

@@ -63,7 +63,7 @@ internal static class S
         var inv = CultureInfo.InvariantCulture;
         var parts = new List<string>
         {
-            "Mod=1.5.4",
+            "Mod=" + Plugin.Version,
             "ScalingEnabled=" + Plugin.ScalingEnabled.Value.ToString(),
             "ScalingStartsAbove=" + Plugin.ScalingStartsAbove.Value.ToString(inv),
             "HealthPerExtraPlayer=" + Plugin.HealthPerExtraPlayer.Value.ToString(inv),
