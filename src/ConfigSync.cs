@@ -48,7 +48,7 @@ internal static partial class HostConfig
     private static bool overriding;
     private static bool heardFromHost;
     private static bool warnedMissing;
-    private static bool savedFlag;
+    private static bool ownSaveOnConfigSet;
 
     // ---- who's driving ------------------------------------------------------------------------
 
@@ -203,7 +203,7 @@ internal static partial class HostConfig
         warnedMissing = false;
         lastApplied   = null;
         // Remembered so that Restore can put back the saving behaviour this computer had before.
-        savedFlag     = cfg!.SaveOnConfigSet;
+        ownSaveOnConfigSet = cfg!.SaveOnConfigSet;
         cfg.SaveOnConfigSet = false;
     }
 
@@ -269,7 +269,7 @@ internal static partial class HostConfig
         lastApplied   = null;
         // The saving behaviour is restored before Save, so the file is written with this
         // computer's values.
-        cfg!.SaveOnConfigSet = savedFlag;
+        cfg!.SaveOnConfigSet = ownSaveOnConfigSet;
         try { cfg.Save(); } catch { }
         Plugin.Log.LogInfo("Left the game; back to this computer's own settings.");
     }

@@ -160,8 +160,8 @@ internal static class ExtraBosses
             }
 
             var bossToSpawn = __instance.bossConfigToSpawn;
-            var config = bossToSpawn?.BossPrefab;
-            if (config == null)
+            var mainPrefab = bossToSpawn?.BossPrefab;
+            if (mainPrefab == null)
             {
                 Plugin.Log.LogWarning("Extra bosses: no boss prefab.");
                 return;
@@ -169,24 +169,24 @@ internal static class ExtraBosses
             // At most five rolls, so ExtraBossChances is indexed from 0 up to 4.
             var max = Math.Clamp(Plugin.ExtraBossCount.Value, 1, Plugin.MaxExtraBossSlots);
             var rolled = new List<string>();
-            int count2 = 0;
+            int count = 0;
             for (int i = 0; i < max; i++)
             {
                 var chance = Mathf.Clamp(Plugin.ExtraBossChances[i].Value, 0f, 100f);
                 var hit = UnityEngine.Random.value * 100f < chance;
-                if (hit) count2++;
+                if (hit) count++;
                 // Numbered from 2 because the original boss is boss 1.
                 rolled.Add($"boss {i + 2}: {chance:0.#}% {(hit ? "yes" : "no")}");
             }
             Plugin.Log.LogInfo($"Extra bosses ({wizards} wizards): {string.Join(", ", rolled)}.");
-            if (count2 == 0) return;
+            if (count == 0) return;
 
-            var types = PickExtras(bossToSpawn, count2);
+            var picks = PickExtras(bossToSpawn, count);
             // Face the way the main boss faces.
             var rot = Quaternion.Euler(0f, 180f, 0f);
             var origin = __instance.transform.position;
             var spacing = Plugin.ExtraBossSpacing.Value;
-            for (int i = 1; i <= count2; i++)
+            for (int i = 1; i <= count; i++)
             {
                 // Alternating left and right so they stack up as a group.
                 var side = (i % 2 == 1 ? 1f : -1f) * spacing * ((i + 1) / 2);
@@ -194,8 +194,8 @@ internal static class ExtraBosses
                 var pos = origin + rot * Vector3.right * side;
                 // A null pick falls back to the main boss's config, and a null prefab to the main
                 // prefab.
-                var cfg = types[i - 1] ?? bossToSpawn;
-                var prefab = cfg.BossPrefab ?? config;
+                var cfg = picks[i - 1] ?? bossToSpawn;
+                var prefab = cfg.BossPrefab ?? mainPrefab;
 
                 var obj = nm.SpawnManager.InstantiateAndSpawn(prefab, destroyWithScene: true, position: pos, rotation: rot);
                 if (obj == null)

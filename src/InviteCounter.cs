@@ -85,9 +85,9 @@ internal static class InviteCounter
             if (LabelAlive) return;
         }
 
-        var bannerStyle = button.GetComponentInChildren<TextMeshProUGUI>(true);
+        var styleSource = button.GetComponentInChildren<TextMeshProUGUI>(true);
         // Any TMP text in the scene is used as a font source when the button has none of its own.
-        if (bannerStyle == null) bannerStyle = UnityEngine.Object.FindObjectOfType<TextMeshProUGUI>();
+        if (styleSource == null) styleSource = UnityEngine.Object.FindObjectOfType<TextMeshProUGUI>();
 
         var go = new GameObject(LabelName)
         {
@@ -110,10 +110,10 @@ internal static class InviteCounter
 
         // Share the button label's own font asset, falling back to TMP's default font.
         var tmp = go.AddComponent<TextMeshProUGUI>();
-        if (bannerStyle != null)
+        if (styleSource != null)
         {
-            tmp.font = bannerStyle.font;
-            tmp.fontSharedMaterial = bannerStyle.fontSharedMaterial;
+            tmp.font = styleSource.font;
+            tmp.fontSharedMaterial = styleSource.fontSharedMaterial;
         }
         else if (TMP_Settings.defaultFontAsset != null)
         {
@@ -124,8 +124,8 @@ internal static class InviteCounter
         // text of 30 gives 24, and 60 gives 40.
         if (fontSize <= 0f)
         {
-            fontSize = bannerStyle != null
-                ? Mathf.Clamp(bannerStyle.fontSize * 0.8f, 18f, 40f)
+            fontSize = styleSource != null
+                ? Mathf.Clamp(styleSource.fontSize * 0.8f, 18f, 40f)
                 : 26f;
         }
         tmp.fontSize = fontSize;

@@ -103,8 +103,8 @@ internal static class SeatLayout
             var d = k % n;                       // which seat it pairs with
             var row = 1 + k / n;                 // 1, 2, 3… rows back behind that seat
             var s = seats[d];
-            var back = Flat(-s.forward);
-            var outSide = Flat(s.right);
+            var back = FlatDirection(-s.forward);
+            var outSide = FlatDirection(s.right);
             // The sideways shift alternates, right on odd rows and left on even ones, so
             // neighbouring rows do not stack. With 4 seats, k = 5 pairs with seat 1 in row 2,
             // shifted left.
@@ -127,7 +127,7 @@ internal static class SeatLayout
         float radius = 0f;
         for (var i = 0; i < n; i++)
         {
-            var o = Flat3(seats[i].position - center);
+            var o = Flatten(seats[i].position - center);
             angles.Add((Mathf.Atan2(o.z, o.x), i));
             radius += o.magnitude;
         }
@@ -179,7 +179,7 @@ internal static class SeatLayout
                 float angle = arc.from + arc.span * j / (arc.count + 1);
                 var direction = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
                 var seat = seats[arc.seatIndex];
-                var from = Flat(seat.position - center);
+                var from = FlatDirection(seat.position - center);
                 var pos = center + direction * radius;
                 // The ring is planned flat; each extra keeps its source seat's height.
                 pos.y = seat.position.y;
@@ -234,9 +234,9 @@ internal static class SeatLayout
         }
     }
 
-    private static Vector3 Flat3(Vector3 v) { v.y = 0f; return v; }
+    private static Vector3 Flatten(Vector3 v) { v.y = 0f; return v; }
 
-    private static Vector3 Flat(Vector3 v)
+    private static Vector3 FlatDirection(Vector3 v)
     {
         v.y = 0f;
         // Normalizing a near-zero vector gives no usable direction, so forward is returned
@@ -257,7 +257,7 @@ internal static class SeatLayout
             for (var j = 0; j < seats.Length; j++)
             {
                 if (i == j) continue;
-                nearest = Mathf.Min(nearest, Flat3(seats[i].position - seats[j].position).magnitude);
+                nearest = Mathf.Min(nearest, Flatten(seats[i].position - seats[j].position).magnitude);
             }
             total += nearest;
         }
@@ -276,16 +276,16 @@ internal static class SeatLayout
         var best = -1f;
         for (var i = 0; i < seats.Length; i++) for (var j = i + 1; j < seats.Length; j++)
         {
-            var d = Flat3(seats[i].position - seats[j].position);
+            var d = Flatten(seats[i].position - seats[j].position);
             float dist = d.sqrMagnitude;
             // The strict comparison keeps the first farthest pair found when distances tie.
             if (dist > best) { best = dist; a = i; b = j; }
         }
-        var o = Flat3(seats[a].position);
-        var direction = Flat(seats[b].position - seats[a].position);
+        var o = Flatten(seats[a].position);
+        var direction = FlatDirection(seats[b].position - seats[a].position);
         foreach (var s in seats)
         {
-            var offLine = Flat3(s.position) - o;
+            var offLine = Flatten(s.position) - o;
             var offAxis = (offLine - direction * Vector3.Dot(offLine, direction)).magnitude;
             // The tolerance grows with the seat spacing, so widely spaced seats may stray further
             // off the line.
