@@ -106,23 +106,23 @@ internal static class DifficultyPatches
     // Extra players beyond the configured baseline; 0 when scaling is off.
     internal static int ExtraPlayers()
     {
-        if (!S.ScalingEnabled) return 0;
+        if (!RunSettings.ScalingEnabled) return 0;
         // A count at or under the baseline gives 0; for example 4 players with a baseline of 2
         // give 2 extra.
-        return Math.Max(0, PlayerCount() - S.ScalingStartsAbove);
+        return Math.Max(0, PlayerCount() - RunSettings.ScalingStartsAbove);
     }
 
     /// <summary>
     /// With 2 extra players, 0.5 per player and a flat multiplier of 1, health is 1 × (1 + 2 × 0.5)
     /// = 2×.
     /// </summary>
-    private static float HealthMult => S.FlatHealthMultiplier * (1f + ExtraPlayers() * S.HealthPerExtraPlayer);
-    private static float DamageMult => S.FlatDamageMultiplier * (1f + ExtraPlayers() * S.DamagePerExtraPlayer);
-    private static float SpawnMult  => S.FlatSpawnMultiplier  * (1f + ExtraPlayers() * S.SpawnsPerExtraPlayer);
+    private static float HealthMult => RunSettings.FlatHealthMultiplier * (1f + ExtraPlayers() * RunSettings.HealthPerExtraPlayer);
+    private static float DamageMult => RunSettings.FlatDamageMultiplier * (1f + ExtraPlayers() * RunSettings.DamagePerExtraPlayer);
+    private static float SpawnMult  => RunSettings.FlatSpawnMultiplier  * (1f + ExtraPlayers() * RunSettings.SpawnsPerExtraPlayer);
     /// <summary>
     /// The cap is built on the flat spawn multiplier, with its own per-player rate.
     /// </summary>
-    private static float CapMult    => S.FlatSpawnMultiplier  * (1f + ExtraPlayers() * S.EnemyCapPerExtraPlayer);
+    private static float CapMult    => RunSettings.FlatSpawnMultiplier  * (1f + ExtraPlayers() * RunSettings.EnemyCapPerExtraPlayer);
 
     // ---- Patches -------------------------------------------------------------
 

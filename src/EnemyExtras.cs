@@ -108,7 +108,7 @@ internal static class EnemyExtras
     {
         try
         {
-            float mult = 1f + DifficultyPatches.ExtraPlayers() * S.BossAttackSpeedPerExtraPlayer;
+            float mult = 1f + DifficultyPatches.ExtraPlayers() * RunSettings.BossAttackSpeedPerExtraPlayer;
             // No extra wizards (or a zero multiplier) leaves the boss timings untouched; e.g. 2
             // extra at 0.25 gives 1.5, so 3s between attacks becomes 2s.
             if (mult <= 1.001f) return;

@@ -41,11 +41,11 @@ internal static class HostSync
     {
         try
         {
-            // With syncing turned off, the message still arrives but is dropped. S stays on the
-            // local config.
+            // With syncing turned off, the message still arrives but is dropped. RunSettings stays
+            // on the local config.
             if (!Plugin.SyncHostSettings.Value) return;
             reader.ReadValueSafe(out string payload);
-            S.Apply(payload);
+            RunSettings.Apply(payload);
             Plugin.Log.LogInfo($"Using host settings for this run: {payload}");
         }
         catch (Exception e) { Plugin.Log.LogError($"Host sync (receive): {e}"); }
@@ -77,7 +77,7 @@ internal static class HostSync
             var nm = NetworkManager.Singleton;
             if (nm == null || !nm.IsServer || nm.CustomMessagingManager == null) return;
 
-            string payload = S.Serialize();
+            string payload = RunSettings.Serialize();
             // The buffer is sized from the UTF-8 byte count, doubled, plus 64 for the length
             // prefix.
             int size = System.Text.Encoding.UTF8.GetByteCount(payload) * 2 + 64;
@@ -95,5 +95,5 @@ internal static class HostSync
     /// </summary>
     [HarmonyPatch(typeof(RunManager), nameof(RunManager.OnDestroy))]
     [HarmonyPostfix]
-    private static void RunManager_Despawn() => S.Clear();
+    private static void RunManager_Despawn() => RunSettings.Clear();
 }

@@ -57,7 +57,7 @@ public class Plugin : BasePlugin
     {
         // Errors are swallowed so that a failed patch can't throw out of the config SettingChanged
         // event while the game is running.
-        try { NativePatcher.ApplyShopTimer(S.ShopTimeLimitSeconds); } catch { }
+        try { NativePatcher.ApplyShopTimer(RunSettings.ShopTimeLimitSeconds); } catch { }
     }
 
     public override void Load()

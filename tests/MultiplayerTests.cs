@@ -89,20 +89,20 @@ public class MultiplayerTests
         int mark = Host.Log.Length;
         host.Do("run", "Run started");
         Host.WaitFor(mark, "Using host settings for this run: Mod=1.5.4;");
-        Assert.True(S.IsSynced);
-        Assert.Equal(45f, S.ShopTimeLimitSeconds);
+        Assert.True(RunSettings.IsSynced);
+        Assert.Equal(45f, RunSettings.ShopTimeLimitSeconds);
         Assert.Contains("45 s to choose", Host.Logged(Game.OpenShop));
         mark = Host.Log.Length;
         host.Do("end", "Run over");
         Host.WaitFor(mark, "Host settings cleared; using local config.");
-        Assert.False(S.IsSynced);
+        Assert.False(RunSettings.IsSynced);
 
         using (Host.Setting("Multiplayer.SyncHostSettings", "false"))
         {
             host.Do("run", "Run started");
             Host.Until(() => Game.Run != null, "the run on this side");
             Host.Frames(10);
-            Assert.False(S.IsSynced);
+            Assert.False(RunSettings.IsSynced);
         }
         Game.Leave();
     }
@@ -135,15 +135,15 @@ public class MultiplayerTests
         {
             CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             string payload;
-            using (Host.Setting("Difficulty.HealthPerExtraPlayer", "0.35")) payload = S.Serialize();
+            using (Host.Setting("Difficulty.HealthPerExtraPlayer", "0.35")) payload = RunSettings.Serialize();
             Assert.Contains("HealthPerExtraPlayer=0.35", payload);
-            S.Apply(payload);
-            Assert.Equal(0.35f, S.HealthPerExtraPlayer);
+            RunSettings.Apply(payload);
+            Assert.Equal(0.35f, RunSettings.HealthPerExtraPlayer);
             Assert.Equal(0.25f, Plugin.HealthPerExtraPlayer.Value);
         }
         finally
         {
-            S.Clear();
+            RunSettings.Clear();
             CultureInfo.CurrentCulture = culture;
         }
     }

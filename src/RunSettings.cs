@@ -7,7 +7,7 @@ namespace MoreWizards;
 /// <summary>
 /// The run settings in effect: the host's while it has sent them, this computer's own otherwise.
 /// </summary>
-internal static class S
+internal static class RunSettings
 {
     /// <summary>
     /// Null means no host values are in use. Every getter then reads the local config entry.
@@ -20,7 +20,7 @@ internal static class S
     /// Falls back to the local value when the key is missing or its text doesn't parse in the
     /// invariant culture.
     /// </summary>
-    private static float F(string key, ConfigEntry<float> local)
+    private static float Float(string key, ConfigEntry<float> local)
     {
         if (synced == null || !synced.TryGetValue(key, out var text) ||
             !float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value))
@@ -28,7 +28,7 @@ internal static class S
         return value;
     }
 
-    private static int I(string key, ConfigEntry<int> local)
+    private static int Int(string key, ConfigEntry<int> local)
     {
         if (synced == null || !synced.TryGetValue(key, out var text) ||
             !int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var value))
@@ -36,7 +36,7 @@ internal static class S
         return value;
     }
 
-    private static bool B(string key, ConfigEntry<bool> local)
+    private static bool Bool(string key, ConfigEntry<bool> local)
     {
         // bool.TryParse accepts "True"/"False" in any case, which matches what bool.ToString
         // writes in Serialize.
@@ -45,17 +45,17 @@ internal static class S
         return value;
     }
 
-    internal static bool ScalingEnabled => B("ScalingEnabled", Plugin.ScalingEnabled);
-    internal static int ScalingStartsAbove => I("ScalingStartsAbove", Plugin.ScalingStartsAbove);
-    internal static float HealthPerExtraPlayer => F("HealthPerExtraPlayer", Plugin.HealthPerExtraPlayer);
-    internal static float DamagePerExtraPlayer => F("DamagePerExtraPlayer", Plugin.DamagePerExtraPlayer);
-    internal static float SpawnsPerExtraPlayer => F("SpawnsPerExtraPlayer", Plugin.SpawnsPerExtraPlayer);
-    internal static float EnemyCapPerExtraPlayer => F("EnemyCapPerExtraPlayer", Plugin.EnemyCapPerExtraPlayer);
-    internal static float FlatHealthMultiplier => F("FlatHealthMultiplier", Plugin.FlatHealthMultiplier);
-    internal static float FlatDamageMultiplier => F("FlatDamageMultiplier", Plugin.FlatDamageMultiplier);
-    internal static float FlatSpawnMultiplier => F("FlatSpawnMultiplier", Plugin.FlatSpawnMultiplier);
-    internal static float BossAttackSpeedPerExtraPlayer => F("BossAttackSpeedPerExtraPlayer", Plugin.BossAttackSpeedPerExtraPlayer);
-    internal static float ShopTimeLimitSeconds => F("ShopTimeLimitSeconds", Plugin.ShopTimeLimitSeconds);
+    internal static bool ScalingEnabled => Bool("ScalingEnabled", Plugin.ScalingEnabled);
+    internal static int ScalingStartsAbove => Int("ScalingStartsAbove", Plugin.ScalingStartsAbove);
+    internal static float HealthPerExtraPlayer => Float("HealthPerExtraPlayer", Plugin.HealthPerExtraPlayer);
+    internal static float DamagePerExtraPlayer => Float("DamagePerExtraPlayer", Plugin.DamagePerExtraPlayer);
+    internal static float SpawnsPerExtraPlayer => Float("SpawnsPerExtraPlayer", Plugin.SpawnsPerExtraPlayer);
+    internal static float EnemyCapPerExtraPlayer => Float("EnemyCapPerExtraPlayer", Plugin.EnemyCapPerExtraPlayer);
+    internal static float FlatHealthMultiplier => Float("FlatHealthMultiplier", Plugin.FlatHealthMultiplier);
+    internal static float FlatDamageMultiplier => Float("FlatDamageMultiplier", Plugin.FlatDamageMultiplier);
+    internal static float FlatSpawnMultiplier => Float("FlatSpawnMultiplier", Plugin.FlatSpawnMultiplier);
+    internal static float BossAttackSpeedPerExtraPlayer => Float("BossAttackSpeedPerExtraPlayer", Plugin.BossAttackSpeedPerExtraPlayer);
+    internal static float ShopTimeLimitSeconds => Float("ShopTimeLimitSeconds", Plugin.ShopTimeLimitSeconds);
 
     // "key=value" pairs joined by ';', numbers in the invariant culture.
     internal static string Serialize()
@@ -92,7 +92,7 @@ internal static class S
         // The whole dictionary is swapped in at once, so getters never see a half-filled set.
         synced = values;
         // The shop timer is pushed immediately because it is applied natively rather than read
-        // through S on demand.
+        // through RunSettings on demand.
         NativePatcher.ApplyShopTimer(ShopTimeLimitSeconds);
     }
 
