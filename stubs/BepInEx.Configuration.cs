@@ -107,7 +107,7 @@ namespace BepInEx.Configuration
                         foreach (string l in description.Replace("\r", "").Split('\n'))
                             sb.Append("## ").Append(l).Append('\n');
                     sb.Append("# Setting type: ").Append(e.SettingType.Name).Append('\n');
-                    sb.Append("# Default value: ").Append(ValueText.ToText(e.DefaultValue, e.SettingType)).Append('\n');
+                    sb.Append("# Default value: ").Append(ValueText.ToText(e.DefaultValue)).Append('\n');
                     if (e.Description.AcceptableValues != null)
                         sb.Append(e.Description.AcceptableValues.ToDescriptionString()).Append('\n');
                     sb.Append(e.Definition.Key).Append(" = ").Append(e.GetSerializedValue()).Append("\n\n");
@@ -153,7 +153,7 @@ namespace BepInEx.Configuration
         public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
 
-        public string GetSerializedValue() => ValueText.ToText(BoxedValue, SettingType);
+        public string GetSerializedValue() => ValueText.ToText(BoxedValue);
 
         /// <summary>Parses the text to SettingType and sets it; unparsable text is ignored.</summary>
         public void SetSerializedValue(string value)
@@ -232,18 +232,14 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-
-        public Type ValueType { get; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         /// <summary>The full comment line written above the entry, e.g. "# Acceptable values: A, B".</summary>
         public abstract string ToDescriptionString();
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             MinValue = minValue;
             MaxValue = maxValue;
@@ -259,15 +255,13 @@ namespace BepInEx.Configuration
             return value;
         }
 
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-
         public override string ToDescriptionString() =>
-            "# Acceptable value range: From " + ValueText.ToText(MinValue, typeof(T)) + " to " + ValueText.ToText(MaxValue, typeof(T));
+            "# Acceptable value range: From " + ValueText.ToText(MinValue) + " to " + ValueText.ToText(MaxValue);
     }
 
     public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
     {
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
+        public AcceptableValueList(params T[] acceptableValues)
         {
             if (acceptableValues == null || acceptableValues.Length == 0)
                 throw new ArgumentException("At least one acceptable value is needed.", nameof(acceptableValues));
@@ -278,10 +272,10 @@ namespace BepInEx.Configuration
 
         public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
 
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(a => a.Equals(v));
+        private bool IsValid(object value) => value is T v && AcceptableValues.Any(a => a.Equals(v));
 
         public override string ToDescriptionString() =>
-            "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(a => ValueText.ToText(a, typeof(T))));
+            "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(a => ValueText.ToText(a)));
     }
 
     public sealed class SettingChangedEventArgs : EventArgs
@@ -294,15 +288,13 @@ namespace BepInEx.Configuration
     /// <summary>Invariant-culture text form of setting values.</summary>
     internal static class ValueText
     {
-        public static string ToText(object value, Type type)
+        public static string ToText(object value)
         {
             switch (value)
             {
                 case null: return "";
                 case bool b: return b ? "true" : "false";
                 case float f: return f.ToString("R", CultureInfo.InvariantCulture);
-                case double d: return d.ToString("R", CultureInfo.InvariantCulture);
-                case Enum e: return e.ToString();
                 case IFormattable fmt: return fmt.ToString(null, CultureInfo.InvariantCulture);
                 default: return value.ToString();
             }
@@ -318,12 +310,7 @@ namespace BepInEx.Configuration
             if (type == typeof(bool)) { ok = bool.TryParse(text, out bool b); value = b; }
             else if (type == typeof(int)) { ok = int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i); value = i; }
             else if (type == typeof(float)) { ok = float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float f); value = f; }
-            else if (type.IsEnum) ok = Enum.TryParse(type, text, true, out value);
-            else
-            {
-                try { value = Convert.ChangeType(text, type, CultureInfo.InvariantCulture); ok = true; }
-                catch (Exception) { ok = false; }
-            }
+            else ok = false;
             return ok;
         }
     }
